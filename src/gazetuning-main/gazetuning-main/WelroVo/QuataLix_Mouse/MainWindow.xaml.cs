@@ -1235,6 +1235,7 @@ namespace JalteRio
 
             RemoveMenu(GetSystemMenu(new WindowInteropHelper(this).Handle, 0), SC_CLOSE, MF_BYCOMMAND);
             IntPtr hWnd = new WindowInteropHelper(this).Handle;
+            HwndSource.FromHwnd(hWnd).AddHook(WndProc);
             //ウィンドウのスタイルを得る
             int style = GetWindowLong(hWnd, GWL_STYLE);
             //ウィンドウから最大化ボタンを除く
