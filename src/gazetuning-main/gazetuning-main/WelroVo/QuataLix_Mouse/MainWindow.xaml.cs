@@ -78,7 +78,7 @@ namespace JalteRio
              /// Launcher版は %launcher_location% が修正可能です
              /// </summary>   
             public static string PathNameConverter(string tg)
-                            => string.Format("{0}" + tg + "{1}", @"%launcher_location%", @"%launcher_location%");
+                            => string.Format("{0}" + tg + "{1}", "", "");
         }
 
 
@@ -607,23 +607,23 @@ namespace JalteRio
                 //メソッド分岐先
                 if (str_kakko[0] == "mouse_on")
                 {
-                    GazeMouseEnableButton_Onclick(false);
+                    main_thread.Send((_) => { GazeMouseEnableButton_Onclick(false); }, null);
                     Console.WriteLine("0");
                 }
                 else if (str_kakko[0] == "mouse_off")
                 {
-                    GazeMouseEnableButton_Onclick(true);
+                    main_thread.Send((_) => { GazeMouseEnableButton_Onclick(true); }, null);
                     Console.WriteLine("1");
                 }
                 else if (str_kakko[0] == "exit")
                 {
-                    _FormClosed();
+                    main_thread.Send((_) => { _FormClosed(); }, null);
                     break;
                 }
                 else if (str_kakko[0] == "TotalChange")
                 {
                     int sm = int.Parse(str_kakko[1]);
-                    GI.Move_Average = SmoothButtonChange(sm);
+                    main_thread.Send((_) => { GI.Move_Average = SmoothButtonChange(sm); }, null);
                     Console.WriteLine("!" + GI.Move_Average.ToString());
                     JalteRio.Properties.Settings.Default.sensitivity_value = sm;
                     JalteRio.Properties.Settings.Default.Save();
@@ -643,13 +643,13 @@ namespace JalteRio
                 {
                     interbal_timer = int.Parse(str_kakko[1]);
                     CheckDwellRange_Reset();
-                    CheckDwellClickRange_Reset();
+                    main_thread.Send((_) => { CheckDwellClickRange_Reset(); }, null);
                 }
                 else if (str_kakko[0] == "Dwell_S")
                 {
                     interbal_timer_dwell_s = int.Parse(str_kakko[1]);
                     CheckDwellRange_Reset();
-                    CheckDwellClickRange_Reset();
+                    main_thread.Send((_) => { CheckDwellClickRange_Reset(); }, null);
                 }
                 else if (str_kakko[0] == "PosZ")
                 {
