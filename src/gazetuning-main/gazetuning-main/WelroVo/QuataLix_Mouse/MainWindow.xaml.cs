@@ -820,7 +820,7 @@ namespace JalteRio
                     return (int)GazeDevice_Pow.EYETRACKER5;
                 case "EYETRACKER4C":
                     return (int)GazeDevice_Pow.EYETRACKER4C;
-                case "LARGEPCEYE5":
+                case "PCEYE5":
                     return (int)GazeDevice_Pow.PCEYE5;
                 case "EYEX":
                     return (int)GazeDevice_Pow.EYEX;
