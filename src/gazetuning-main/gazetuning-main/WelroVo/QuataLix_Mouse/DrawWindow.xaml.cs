@@ -98,10 +98,11 @@ namespace JalteRio
             Point center = fromDevice.Transform(new Point(x, y));
             Rect area = new Rect(fromDevice.Transform(new Point(x - dwellRange, y - dwellRange)), fromDevice.Transform(new Point(x + dwellRange, y + dwellRange)));
             double radius = range * fromDevice.M11;
+            Pen pen = new Pen(traceBrush, traceSize);
 
             DrawingGroup group = new DrawingGroup();
-            group.Children.Add(new GeometryDrawing(null, new Pen(traceBrush, traceSize), new RectangleGeometry(area)));
-            group.Children.Add(new GeometryDrawing(null, new Pen(traceBrush, traceSize), new EllipseGeometry(center, radius, radius)));
+            group.Children.Add(new GeometryDrawing(null, pen, new RectangleGeometry(area)));
+            group.Children.Add(new GeometryDrawing(null, pen, new EllipseGeometry(center, radius, radius)));
             Image_2.Source = ScreenImage(group);
         }
 
