@@ -468,12 +468,11 @@ namespace JalteRio
             #endregion
             await Task.Run(() => {
                 int ver_count = 0;
+                Task.Run(() => { UnityConnectionMethod(); });
                 while (true)
                 {
                     try
                     {
-                        Task.Run(() => { UnityConnectionMethod(); });
-
                         if (cancelToken.IsCancellationRequested)
                         {
                             Console.WriteLine("Canceled");
@@ -624,6 +623,8 @@ namespace JalteRio
                 {
                     int sm = int.Parse(str_kakko[1]);
                     main_thread.Send((_) => { GI.Move_Average = SmoothButtonChange(sm); }, null);
+                    count = 0;
+                    sum_x = 0; sum_y = 0;
                     Console.WriteLine("!" + GI.Move_Average.ToString());
                     JalteRio.Properties.Settings.Default.sensitivity_value = sm;
                     JalteRio.Properties.Settings.Default.Save();
@@ -837,7 +838,7 @@ namespace JalteRio
 
                 p.StartInfo.FileName = PNC.PathNameConverter(GetCaliblationPath(device_name));
 
-                if (p.StartInfo.FileName == null)
+                if (string.IsNullOrEmpty(p.StartInfo.FileName))
                 {
                     return;
                 }
@@ -849,7 +850,7 @@ namespace JalteRio
                     p.Exited += new EventHandler((o, e) => {
                         return;
                     });
-                    p.Start();
+                    try { p.Start(); } catch (Exception) { } //昇格の確認で「いいえ」、または設定ソフトが無い
                 }
                 return;
             });
@@ -925,6 +926,7 @@ namespace JalteRio
                 if (!tm5.CheckDeviceConnected()) 
                 { 
                     tm5.Dispose();
+                    tm5 = null;
                     return "NotConnecting";
                 }
                 else return tm5.Name;
@@ -986,7 +988,7 @@ namespace JalteRio
                 //接続完了時・接続解除時・構成の変更が完了した時
                 if (wParam.ToInt64() == 0x8000 || wParam.ToInt64() == 0x8004 || wParam.ToInt64() == 0x0007)
                 {
-                    if (!tm5.CheckDeviceConnected())
+                    if (tm5 != null && !tm5.CheckDeviceConnected())
                     {
                         tm5.Disconnect();
                     }
