@@ -982,11 +982,11 @@ namespace JalteRio
         private static IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
         {
             //デバイスが抜き差しされたら実行
-            if (msg == 0x0219)
+            if (msg == WM_DEVICECHANGE)
             {
                 //デバイス抜き差しによって処理を分ける
                 //接続完了時・接続解除時・構成の変更が完了した時
-                if (wParam.ToInt64() == 0x8000 || wParam.ToInt64() == 0x8004 || wParam.ToInt64() == 0x0007)
+                if (wParam.ToInt64() == DBT_DEVICEARRIVAL || wParam.ToInt64() == DBT_DEVICEREMOVECOMPLETE || wParam.ToInt64() == DBT_DEVNODES_CHANGED)
                 {
                     if (tm5 != null && !tm5.CheckDeviceConnected())
                     {
