@@ -126,10 +126,10 @@ namespace JalteRio
         //視線情報トレース
         private CancellationTokenSource cancellation;
         private CancellationTokenSource cancellation2;
-        static float form2Interbal = 0.1f;
-        static DrawWindow form2;
+        static float drawWindowInterbal = 0.1f;
+        static DrawWindow drawWindow;
         static SynchronizationContext main_thread;
-        static Stopwatch form2Watch;
+        static Stopwatch drawWindowWatch;
         static float gazeTraceTime = 3;
         static float gazeTraceSize = 1;
         static int gazeTraceOpacity = 3;
@@ -238,7 +238,7 @@ namespace JalteRio
         void Start() {
             main_thread = SynchronizationContext.Current;
             Init_Form();                //フォーム自体の機能設定
-            Init_Form2();               //視線可視化フォーム準備
+            Init_DrawWindow();          //視線可視化フォーム準備
             Init_GazeDevice();          //視線検知装置準備
             Init_ClickTimer();          //ドウェルタイマー
         }
@@ -395,7 +395,7 @@ namespace JalteRio
 
                             if (!dwellClickRangeFlag)
                             {
-                                Form2Timer(); //クリック判定
+                                DrawWindowTimer(); //クリック判定
                             }
                         }
 
@@ -403,9 +403,9 @@ namespace JalteRio
                         {
                             main_thread.Post((_) =>
                             {
-                                if (form2 != null)
+                                if (drawWindow != null)
                                 {
-                                    Form2_GazePoint(v_x, v_y);
+                                    DrawWindow_GazePoint(v_x, v_y);
                                 }
                             }, null);
                         }
@@ -414,7 +414,7 @@ namespace JalteRio
                         {
                             main_thread.Post((_) =>
                             {
-                                form2.CreateGazePoint(v_x, v_y);
+                                drawWindow.CreateGazePoint(v_x, v_y);
                             }, null);
                         }
                         Console.WriteLine("WelroVo@EyeToScreen@" + v_x.ToString() + "@" + v_y.ToString() + "#");
@@ -546,7 +546,7 @@ namespace JalteRio
                         {
                             main_thread.Post((_) =>
                             {
-                                Form2Timer(); //クリック判定
+                                DrawWindowTimer(); //クリック判定
                             }, null);
                         }
                     }
@@ -555,7 +555,7 @@ namespace JalteRio
                     {
                         main_thread.Post((_) =>
                         {
-                            Form2_GazePoint(v_x, v_y);
+                            DrawWindow_GazePoint(v_x, v_y);
                         }, null);
                     }
 
@@ -690,53 +690,53 @@ namespace JalteRio
                 while (true)
                 {
                     await Task.Delay(25);
-                    Form2Timer();
+                    DrawWindowTimer();
                 }
             }, token);
         }
 
         #region 視線情報トレース関連フォーム
 
-        private void Init_Form2()
+        private void Init_DrawWindow()
         {
-            form2 = new DrawWindow(this);
-            form2.Show();
-            form2Watch = new Stopwatch();
+            drawWindow = new DrawWindow(this);
+            drawWindow.Show();
+            drawWindowWatch = new Stopwatch();
 
             //視線トレース描画時間の取得と設定
             gazeTraceTime = JalteRio.Properties.Settings.Default.GazeTraceTime;
             GTT_Value.Content = gazeTraceTime.ToString("F1") + " [s]";
-            int gazeTraceKeepValue = (int)(gazeTraceTime / form2Interbal);
+            int gazeTraceKeepValue = (int)(gazeTraceTime / drawWindowInterbal);
 
             gazeTraceSize = JalteRio.Properties.Settings.Default.GazeTraceSize;
             GTS_Value.Content = gazeTraceSize.ToString("F0") + " [px]";
-            form2.GazeTraceSizeChange(gazeTraceSize);
+            drawWindow.GazeTraceSizeChange(gazeTraceSize);
 
-            form2.KeepValueSet(gazeTraceKeepValue);
+            drawWindow.KeepValueSet(gazeTraceKeepValue);
 
-            form2.GazeTraceColorChange(JalteRio.Properties.Settings.Default.GazeTraceColor);
+            drawWindow.GazeTraceColorChange(JalteRio.Properties.Settings.Default.GazeTraceColor);
 
             gazePointSize = JalteRio.Properties.Settings.Default.GazePointSize;
             GPS_Value.Content = GazePointSize_Change(gazePointSize).ToString("F0") + "[px]";
-            form2.GazePointSizeChange(GazePointSize_Change(gazePointSize));
+            drawWindow.GazePointSizeChange(GazePointSize_Change(gazePointSize));
 
             gazeTraceOpacity = JalteRio.Properties.Settings.Default.GazeTraceOpacity;
-            form2.GazeTraceOpacityChange(TraceOpacityButtonChange(gazeTraceOpacity));
+            drawWindow.GazeTraceOpacityChange(TraceOpacityButtonChange(gazeTraceOpacity));
         }
-        private void Form2Timer()
+        private void DrawWindowTimer()
         {
             if (!click_flag) return;
-            if (form2Watch == null) return;
+            if (drawWindowWatch == null) return;
 
-            if (form2 != null)
+            if (drawWindow != null)
             {
-                if (!form2Watch.IsRunning)
+                if (!drawWindowWatch.IsRunning)
                 {
-                    form2Watch.Start();
+                    drawWindowWatch.Start();
                 }
                 else
                 {
-                    if (form2Watch.Elapsed.Seconds + (float)form2Watch.Elapsed.Milliseconds / 1000f >= form2Interbal)
+                    if (drawWindowWatch.Elapsed.Seconds + (float)drawWindowWatch.Elapsed.Milliseconds / 1000f >= drawWindowInterbal)
                     {
                         main_thread.Post((_) => { 
                             POINT point;
@@ -744,24 +744,24 @@ namespace JalteRio
                             if (click_flag)
                                 DwellManage((int)point.X, (int)point.Y);
                         }, null);
-                        form2Watch.Reset();
+                        drawWindowWatch.Reset();
                     }
                 }
             }
         }
 
-        private void Form2Timer(object sender, EventArgs e)
+        private void DrawWindowTimer(object sender, EventArgs e)
         {
-            if (form2 != null && v_x != -1)
+            if (drawWindow != null && v_x != -1)
             {
-                form2.CreateGazePoint(v_x, v_y);
+                drawWindow.CreateGazePoint(v_x, v_y);
             }
         }
 
-        private void Form2_GazePoint(int x, int y)
+        private void DrawWindow_GazePoint(int x, int y)
         {
-            if (form2 == null) return;
-            form2.CreatePreviewGazePoint(x, y);
+            if (drawWindow == null) return;
+            drawWindow.CreatePreviewGazePoint(x, y);
         }
 
 
@@ -1024,8 +1024,8 @@ namespace JalteRio
             }
             else
             {
-                form2.Image_1.Visibility = Visibility.Hidden;
-                form2.Image_1.Source = null;
+                drawWindow.Image_1.Visibility = Visibility.Hidden;
+                drawWindow.Image_1.Source = null;
                 CheckDwellClickRange(x,y);
             }
         }
@@ -1088,7 +1088,7 @@ namespace JalteRio
                         float range = timeRatio * (100.0f * dwell_ellipse_range);
 
                         main_thread.Post((_) => {
-                            form2.Create_Circle2((int)range, dewll_range, tangle_x, tangle_y);
+                            drawWindow.Create_Circle2((int)range, dewll_range, tangle_x, tangle_y);
                         }, null);
 
                         if (timeRatio == 0 && dwellClickRangeFlag == false) {
@@ -1117,9 +1117,9 @@ namespace JalteRio
 
             dwellRangeFlag = false;
             main_thread.Post((_) => {                
-                form2.Image_2.Source = null;
+                drawWindow.Image_2.Source = null;
             }, null);
-            form2.Image_1.Visibility = Visibility.Visible;
+            drawWindow.Image_1.Visibility = Visibility.Visible;
         }
         private void DwellClickMethod()
         {
@@ -1138,8 +1138,8 @@ namespace JalteRio
         {
             gazePointer_flag = false;
             GI.Mouse_Enable = false;
-            form2.Image_2.Visibility = Visibility.Hidden;
-            form2.Image_2.Source = null;
+            drawWindow.Image_2.Visibility = Visibility.Hidden;
+            drawWindow.Image_2.Source = null;
             callBack();
         }
         #region クリックメソッド管理
@@ -1150,8 +1150,8 @@ namespace JalteRio
         #endregion
         private void ExtendObj()
         {
-            form2.Image_1.Visibility = Visibility.Visible;
-            form2.Image_2.Visibility = Visibility.Visible;
+            drawWindow.Image_1.Visibility = Visibility.Visible;
+            drawWindow.Image_2.Visibility = Visibility.Visible;
             gazePointer_flag = true;
             GI.Mouse_Enable = true;
             CheckDwellClickRange_Reset();
@@ -1312,7 +1312,7 @@ namespace JalteRio
                     cancellation2.Dispose();
                     cancellation2 = null;
                 }
-                form2.Close();
+                drawWindow.Close();
                 this.Close();
             }
             catch (Exception)
@@ -1566,9 +1566,9 @@ namespace JalteRio
             }
             finally
             {
-                if (form2 != null)
+                if (drawWindow != null)
                 {
-                    form2.GazeTraceRemove();
+                    drawWindow.GazeTraceRemove();
                 }
             }
         }
@@ -1591,9 +1591,9 @@ namespace JalteRio
                 }
                 finally
                 {
-                    if (form2 != null)
+                    if (drawWindow != null)
                     {
-                        form2.GazeTraceRemove();
+                        drawWindow.GazeTraceRemove();
                     }
                     GazeTraceEnableButton.Background = new SolidColorBrush(Color.FromRgb(100, 100, 100));
                 }
@@ -1617,10 +1617,10 @@ namespace JalteRio
             GTT_Value.Content = gazeTraceTime.ToString("F1") + " [s]";
             JalteRio.Properties.Settings.Default.GazeTraceTime = gazeTraceTime;
             JalteRio.Properties.Settings.Default.Save();
-            int gazeTraceKeepValue = (int)(gazeTraceTime / form2Interbal);
+            int gazeTraceKeepValue = (int)(gazeTraceTime / drawWindowInterbal);
             if (trace_flag)
             {
-                form2.KeepValueSet(gazeTraceKeepValue);
+                drawWindow.KeepValueSet(gazeTraceKeepValue);
             }
             ClickSEPlayer_Play();
         }
@@ -1635,10 +1635,10 @@ namespace JalteRio
             GTT_Value.Content = gazeTraceTime.ToString("F1") + " [s]";
             JalteRio.Properties.Settings.Default.GazeTraceTime = gazeTraceTime;
             JalteRio.Properties.Settings.Default.Save();
-            int gazeTraceKeepValue = (int)(gazeTraceTime / form2Interbal);
+            int gazeTraceKeepValue = (int)(gazeTraceTime / drawWindowInterbal);
             if (trace_flag)
             {
-                form2.KeepValueSet(gazeTraceKeepValue);
+                drawWindow.KeepValueSet(gazeTraceKeepValue);
             }
             ClickSEPlayer_Play();
         }
@@ -1697,9 +1697,9 @@ namespace JalteRio
         {
             gazePoint_flag = false;
 
-            if (form2 != null)
+            if (drawWindow != null)
             {
-                form2.Image_3.Source = null;
+                drawWindow.Image_3.Source = null;
             }
         }
 
@@ -1715,9 +1715,9 @@ namespace JalteRio
             if (value)
             {
                 gazePoint_flag = false;
-                if (form2 != null)
+                if (drawWindow != null)
                 {
-                    form2.Image_3.Source = null;
+                    drawWindow.Image_3.Source = null;
                 }
                 GazePointEnableButton.Background = new SolidColorBrush(Color.FromRgb(100, 100, 100));
             }
@@ -1760,7 +1760,7 @@ namespace JalteRio
             GTS_Value.Content = gazeTraceSize.ToString("F0") + " [px]";
             JalteRio.Properties.Settings.Default.GazeTraceSize = gazeTraceSize;
             JalteRio.Properties.Settings.Default.Save();
-            form2.GazeTraceSizeChange(gazeTraceSize);
+            drawWindow.GazeTraceSizeChange(gazeTraceSize);
             ClickSEPlayer_Play();
         }
 
@@ -1774,7 +1774,7 @@ namespace JalteRio
             GTS_Value.Content = gazeTraceSize.ToString("F0") + " [px]";
             JalteRio.Properties.Settings.Default.GazeTraceSize = gazeTraceSize;
             JalteRio.Properties.Settings.Default.Save();
-            form2.GazeTraceSizeChange(gazeTraceSize);
+            drawWindow.GazeTraceSizeChange(gazeTraceSize);
             ClickSEPlayer_Play();
         }
 
@@ -1788,7 +1788,7 @@ namespace JalteRio
             GPS_Value.Content = GazePointSize_Change(gazePointSize).ToString("F0") + "[px]";
             JalteRio.Properties.Settings.Default.GazePointSize = gazePointSize;
             JalteRio.Properties.Settings.Default.Save();
-            form2.GazePointSizeChange(GazePointSize_Change(gazePointSize));
+            drawWindow.GazePointSizeChange(GazePointSize_Change(gazePointSize));
             ClickSEPlayer_Play();
         }
 
@@ -1802,7 +1802,7 @@ namespace JalteRio
             GPS_Value.Content = GazePointSize_Change(gazePointSize).ToString("F0") + "[px]";
             JalteRio.Properties.Settings.Default.GazePointSize = gazePointSize;
             JalteRio.Properties.Settings.Default.Save();
-            form2.GazePointSizeChange(GazePointSize_Change(gazePointSize));
+            drawWindow.GazePointSizeChange(GazePointSize_Change(gazePointSize));
             ClickSEPlayer_Play();
         }
 
@@ -1840,7 +1840,7 @@ namespace JalteRio
             }
             JalteRio.Properties.Settings.Default.GazeTraceOpacity = gazeTraceOpacity;
             JalteRio.Properties.Settings.Default.Save();
-            form2.GazeTraceOpacityChange(GazeTraceOpacity_Change(gazeTraceOpacity));
+            drawWindow.GazeTraceOpacityChange(GazeTraceOpacity_Change(gazeTraceOpacity));
             ClickSEPlayer_Play();
         }
 
@@ -1852,7 +1852,7 @@ namespace JalteRio
             }
             JalteRio.Properties.Settings.Default.GazeTraceOpacity = gazeTraceOpacity;
             JalteRio.Properties.Settings.Default.Save();
-            form2.GazeTraceOpacityChange(GazeTraceOpacity_Change(gazeTraceOpacity));
+            drawWindow.GazeTraceOpacityChange(GazeTraceOpacity_Change(gazeTraceOpacity));
             ClickSEPlayer_Play();
         }
 
@@ -1916,7 +1916,7 @@ namespace JalteRio
                 gazeTraceOpacity = num;
                 JalteRio.Properties.Settings.Default.GazeTraceOpacity = gazeTraceOpacity;
                 JalteRio.Properties.Settings.Default.Save();
-                form2.GazeTraceOpacityChange(TraceOpacityButtonChange(gazeTraceOpacity));
+                drawWindow.GazeTraceOpacityChange(TraceOpacityButtonChange(gazeTraceOpacity));
             }
 
             ClickSEPlayer_Play();
@@ -1988,7 +1988,7 @@ namespace JalteRio
             if (_btn != null)
             {
                 int num = int.Parse(_btn.Name.Split('_')[1]);
-                form2.GazeTraceColorChange(num);
+                drawWindow.GazeTraceColorChange(num);
                 JalteRio.Properties.Settings.Default.GazeTraceColor = num;
                 JalteRio.Properties.Settings.Default.Save();
             }
