@@ -9,7 +9,7 @@ namespace JalteRio
 {
     /// <summary>
     /// DrawWindow.xaml の相互作用ロジック
-    /// 画面全体に重ねる透明なウィンドウ：視線トレース(Image_1)・ドウェルクリックの残り時間(Image_2)・視線ポイント(Image_3)
+    /// 画面全体に重ねる透明なウィンドウ：視線トレース(TraceImage)・ドウェルクリックの残り時間(DwellImage)・視線ポイント(GazePointImage)
     /// </summary>
     public partial class DrawWindow : Window
     {
@@ -63,7 +63,7 @@ namespace JalteRio
 
         public void GazeTraceOpacityChange(float percent)
         {
-            Image_1.Opacity = percent / 100.0f;
+            TraceImage.Opacity = percent / 100.0f;
         }
 
         public void GazePointSizeChange(float px)
@@ -84,16 +84,16 @@ namespace JalteRio
                 ctx.BeginFigure(tracePoints[0], false, false);
                 ctx.PolyLineTo(tracePoints.GetRange(1, tracePoints.Count - 1), true, true);
             }
-            Image_1.Source = ScreenImage(new GeometryDrawing(null, new Pen(traceBrush, traceSize), line));
+            TraceImage.Source = ScreenImage(new GeometryDrawing(null, new Pen(traceBrush, traceSize), line));
         }
 
         public void CreatePreviewGazePoint(int x, int y)
         {
-            Image_3.Source = ScreenImage(new GeometryDrawing(traceBrush, null, new EllipseGeometry(fromDevice.Transform(new Point(x, y)), pointSize / 2, pointSize / 2)));
+            GazePointImage.Source = ScreenImage(new GeometryDrawing(traceBrush, null, new EllipseGeometry(fromDevice.Transform(new Point(x, y)), pointSize / 2, pointSize / 2)));
         }
 
         //残り時間の円(半径 range)と、CheckDwellClickRange が判定する範囲(中心から ±dwellRange の正方形)
-        public void Create_Circle2(int range, int dwellRange, int x, int y)
+        public void CreateDwellCircle(int range, int dwellRange, int x, int y)
         {
             Point center = fromDevice.Transform(new Point(x, y));
             Rect area = new Rect(fromDevice.Transform(new Point(x - dwellRange, y - dwellRange)), fromDevice.Transform(new Point(x + dwellRange, y + dwellRange)));
@@ -103,13 +103,13 @@ namespace JalteRio
             DrawingGroup group = new DrawingGroup();
             group.Children.Add(new GeometryDrawing(null, pen, new RectangleGeometry(area)));
             group.Children.Add(new GeometryDrawing(null, pen, new EllipseGeometry(center, radius, radius)));
-            Image_2.Source = ScreenImage(group);
+            DwellImage.Source = ScreenImage(group);
         }
 
         public void GazeTraceRemove()
         {
             tracePoints.Clear();
-            Image_1.Source = null;
+            TraceImage.Source = null;
         }
 
         //描画の座標がそのまま画面の位置になるよう、左上(0,0)を含め画面の範囲で切り取る

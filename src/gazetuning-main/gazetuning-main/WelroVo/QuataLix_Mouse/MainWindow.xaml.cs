@@ -1024,8 +1024,8 @@ namespace JalteRio
             }
             else
             {
-                drawWindow.Image_1.Visibility = Visibility.Hidden;
-                drawWindow.Image_1.Source = null;
+                drawWindow.TraceImage.Visibility = Visibility.Hidden;
+                drawWindow.TraceImage.Source = null;
                 CheckDwellClickRange(x,y);
             }
         }
@@ -1088,7 +1088,7 @@ namespace JalteRio
                         float range = timeRatio * (100.0f * dwell_ellipse_range);
 
                         main_thread.Post((_) => {
-                            drawWindow.Create_Circle2((int)range, dewll_range, tangle_x, tangle_y);
+                            drawWindow.CreateDwellCircle((int)range, dewll_range, tangle_x, tangle_y);
                         }, null);
 
                         if (timeRatio == 0 && dwellClickRangeFlag == false) {
@@ -1117,9 +1117,9 @@ namespace JalteRio
 
             dwellRangeFlag = false;
             main_thread.Post((_) => {                
-                drawWindow.Image_2.Source = null;
+                drawWindow.DwellImage.Source = null;
             }, null);
-            drawWindow.Image_1.Visibility = Visibility.Visible;
+            drawWindow.TraceImage.Visibility = Visibility.Visible;
         }
         private void DwellClickMethod()
         {
@@ -1138,8 +1138,8 @@ namespace JalteRio
         {
             gazePointer_flag = false;
             GI.Mouse_Enable = false;
-            drawWindow.Image_2.Visibility = Visibility.Hidden;
-            drawWindow.Image_2.Source = null;
+            drawWindow.DwellImage.Visibility = Visibility.Hidden;
+            drawWindow.DwellImage.Source = null;
             callBack();
         }
         #region クリックメソッド管理
@@ -1150,8 +1150,8 @@ namespace JalteRio
         #endregion
         private void ExtendObj()
         {
-            drawWindow.Image_1.Visibility = Visibility.Visible;
-            drawWindow.Image_2.Visibility = Visibility.Visible;
+            drawWindow.TraceImage.Visibility = Visibility.Visible;
+            drawWindow.DwellImage.Visibility = Visibility.Visible;
             gazePointer_flag = true;
             GI.Mouse_Enable = true;
             CheckDwellClickRange_Reset();
@@ -1699,7 +1699,7 @@ namespace JalteRio
 
             if (drawWindow != null)
             {
-                drawWindow.Image_3.Source = null;
+                drawWindow.GazePointImage.Source = null;
             }
         }
 
@@ -1717,7 +1717,7 @@ namespace JalteRio
                 gazePoint_flag = false;
                 if (drawWindow != null)
                 {
-                    drawWindow.Image_3.Source = null;
+                    drawWindow.GazePointImage.Source = null;
                 }
                 GazePointEnableButton.Background = new SolidColorBrush(Color.FromRgb(100, 100, 100));
             }
