@@ -169,7 +169,7 @@ namespace JalteRio
         #region ClickFlag:視線ドウェルメソッド
         delegate void callBack1();
         private delegate void clickMethod(callBack1 callBack);
-        int tangle_x, tangle_y;
+        int target_x, target_y;
         bool click_flag = false;  //GaseClickFlag
 
         float interbal_timer = 2.0f, interbal_timer_dwell_s = 2.0f;
@@ -1042,8 +1042,8 @@ namespace JalteRio
                 {
                     if (dwellRangeWatch.Elapsed.Seconds + (float)dwellRangeWatch.Elapsed.Milliseconds / 1000f >= interbal_timer_dwell_s)
                     {
-                        tangle_x = x;
-                        tangle_y = y;
+                        target_x = x;
+                        target_y = y;
                         dwellRangeFlag = true;
 
                         CheckDwellRange_Reset();
@@ -1070,9 +1070,9 @@ namespace JalteRio
 
         private void CheckDwellClickRange(int x, int y)
         {
-            if ((x <= tangle_x + dewll_range) && (x >= tangle_x - dewll_range))
+            if ((x <= target_x + dewll_range) && (x >= target_x - dewll_range))
             {
-                if ((y <= tangle_y + dewll_range) && (y >= tangle_y - dewll_range))
+                if ((y <= target_y + dewll_range) && (y >= target_y - dewll_range))
                 {
                     if (!dwellClickRangeWatch.IsRunning)
                     {
@@ -1088,7 +1088,7 @@ namespace JalteRio
                         float range = timeRatio * (100.0f * dwell_ellipse_range);
 
                         main_thread.Post((_) => {
-                            drawWindow.CreateDwellCircle((int)range, dewll_range, tangle_x, tangle_y);
+                            drawWindow.CreateDwellCircle((int)range, dewll_range, target_x, target_y);
                         }, null);
 
                         if (timeRatio == 0 && dwellClickRangeFlag == false) {
@@ -1145,7 +1145,7 @@ namespace JalteRio
         #region クリックメソッド管理
         private void ClickMethodManage()
         {
-            Click_Event_PointSelect(tangle_x, tangle_y);
+            Click_Event_PointSelect(target_x, target_y);
         }
         #endregion
         private void ExtendObj()
