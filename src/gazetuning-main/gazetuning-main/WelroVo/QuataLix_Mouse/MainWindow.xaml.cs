@@ -178,7 +178,7 @@ namespace JalteRio
         Stopwatch dwellRangeWatch;
         bool dwellClickRangeFlag = false;
         Stopwatch dwellClickRangeWatch;
-        int dewll_range = 200;
+        int dwell_range = 200;
         float dwell_ellipse_range = 2;
         bool gazePointer_flag = true;
         float one_back_data_x, one_back_data_y;
@@ -1008,11 +1008,11 @@ namespace JalteRio
             dwellClickRangeWatch = new Stopwatch();
 
             GazeClickEnableButton_OnClick(!JalteRio.Properties.Settings.Default.GazeClickEnable);
-            dewll_range = JalteRio.Properties.Settings.Default.gazeRange3;
+            dwell_range = JalteRio.Properties.Settings.Default.gazeRange3;
             interbal_timer = JalteRio.Properties.Settings.Default.gazeTime;
             interbal_timer_dwell_s = JalteRio.Properties.Settings.Default.gazeRangeTime;
             GT_Value.Content = interbal_timer.ToString("F2") + " [s]";
-            GR_Value.Content = dewll_range.ToString() + " [px]";
+            GR_Value.Content = dwell_range.ToString() + " [px]";
             GRT_Value.Content = interbal_timer_dwell_s.ToString("F2") + " [s]"; 
         }
 
@@ -1032,7 +1032,7 @@ namespace JalteRio
 
         private void CheckDwellRange(int x, int y)
         {
-            if (Math.Sqrt(Math.Pow(x - one_back_data_x, 2) + (int)Math.Pow(y - one_back_data_y, 2)) < dewll_range)
+            if (Math.Sqrt(Math.Pow(x - one_back_data_x, 2) + (int)Math.Pow(y - one_back_data_y, 2)) < dwell_range)
             {
                 if (!dwellRangeWatch.IsRunning)
                 {
@@ -1070,9 +1070,9 @@ namespace JalteRio
 
         private void CheckDwellClickRange(int x, int y)
         {
-            if ((x <= target_x + dewll_range) && (x >= target_x - dewll_range))
+            if ((x <= target_x + dwell_range) && (x >= target_x - dwell_range))
             {
-                if ((y <= target_y + dewll_range) && (y >= target_y - dewll_range))
+                if ((y <= target_y + dwell_range) && (y >= target_y - dwell_range))
                 {
                     if (!dwellClickRangeWatch.IsRunning)
                     {
@@ -1088,7 +1088,7 @@ namespace JalteRio
                         float range = timeRatio * (100.0f * dwell_ellipse_range);
 
                         main_thread.Post((_) => {
-                            drawWindow.CreateDwellCircle((int)range, dewll_range, target_x, target_y);
+                            drawWindow.CreateDwellCircle((int)range, dwell_range, target_x, target_y);
                         }, null);
 
                         if (timeRatio == 0 && dwellClickRangeFlag == false) {
@@ -1491,13 +1491,13 @@ namespace JalteRio
 
         private void GR_CountDown_Click(object sender, RoutedEventArgs e)
         {
-            if (dewll_range > 25)
+            if (dwell_range > 25)
             {
-                dewll_range -= 25;
+                dwell_range -= 25;
             }
 
-            GR_Value.Content = dewll_range.ToString() + " [px]";
-            JalteRio.Properties.Settings.Default.gazeRange3 = dewll_range;
+            GR_Value.Content = dwell_range.ToString() + " [px]";
+            JalteRio.Properties.Settings.Default.gazeRange3 = dwell_range;
             JalteRio.Properties.Settings.Default.Save();
             
             CheckDwellRange_Reset();
@@ -1507,13 +1507,13 @@ namespace JalteRio
 
         private void GR_CountUp_Click(object sender, RoutedEventArgs e)
         {
-            if (dewll_range < 500)
+            if (dwell_range < 500)
             {
-                dewll_range += 25;
+                dwell_range += 25;
             }
 
-            GR_Value.Content = dewll_range.ToString() + " [px]";
-            JalteRio.Properties.Settings.Default.gazeRange3 = dewll_range;
+            GR_Value.Content = dwell_range.ToString() + " [px]";
+            JalteRio.Properties.Settings.Default.gazeRange3 = dwell_range;
             JalteRio.Properties.Settings.Default.Save();
             CheckDwellRange_Reset();
             CheckDwellClickRange_Reset();
