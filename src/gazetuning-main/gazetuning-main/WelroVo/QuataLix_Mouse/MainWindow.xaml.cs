@@ -313,7 +313,7 @@ namespace JalteRio
 
                 
                 Button_QuickCalibration.Visibility = Visibility.Visible;
-                if (GetCaliblationPath(GI.Tobii_Device_Name) == "NotWork")
+                if (GetCalibrationPath(GI.Tobii_Device_Name) == "NotWork")
                 {
                     Button_QuickCalibration.IsEnabled = false;
                 }
@@ -831,12 +831,12 @@ namespace JalteRio
         }
         #endregion
         #region キャリブレーション関連
-        private static async void Tobii_Caliblation(string device_name)
+        private static async void Tobii_Calibration(string device_name)
         {
             await Task.Run(() => {
                 Process p = new Process();
 
-                p.StartInfo.FileName = PNC.PathNameConverter(GetCaliblationPath(device_name));
+                p.StartInfo.FileName = PNC.PathNameConverter(GetCalibrationPath(device_name));
 
                 if (string.IsNullOrEmpty(p.StartInfo.FileName))
                 {
@@ -844,7 +844,7 @@ namespace JalteRio
                 }
                 else
                 {
-                    p.StartInfo.Arguments = GetCaliblationOption(device_name);
+                    p.StartInfo.Arguments = GetCalibrationOption(device_name);
 
                     p.StartInfo.Verb = "RunAs";
                     p.Exited += new EventHandler((o, e) => {
@@ -856,7 +856,7 @@ namespace JalteRio
             });
         }
 
-        private static string GetCaliblationPath(string device_name)
+        private static string GetCalibrationPath(string device_name)
         {
             switch (device_name)
             {
@@ -879,7 +879,7 @@ namespace JalteRio
             }
         }
 
-        private static string GetCaliblationOption(string device_name)
+        private static string GetCalibrationOption(string device_name)
         {
             switch (device_name)
             {
@@ -945,7 +945,7 @@ namespace JalteRio
         #endregion
         #region キャリブレーションメソッド関連
         #region Calibration関連
-        private static async void Miyasuku_NormalCaliblation(string device_name)
+        private static async void Miyasuku_NormalCalibration(string device_name)
         {
             GI.Mouse_Enable = false;
             if (tm5.CanCalibrate)
@@ -955,7 +955,7 @@ namespace JalteRio
             GI.Mouse_Enable = true;
         }
 
-        private static async void Miyauku_OnePointCalibration(string device_name)
+        private static async void Miyasuku_OnePointCalibration(string device_name)
         {
             GI.Mouse_Enable = false;
             if (tm5.CanOnePointCalibrate)
@@ -1647,7 +1647,7 @@ namespace JalteRio
 
         private void Button_Normal_Click(object sender, RoutedEventArgs e)
         {
-            Miyasuku_NormalCaliblation(GI.Miyasuku_Device_Name);
+            Miyasuku_NormalCalibration(GI.Miyasuku_Device_Name);
             ClickSEPlayer_Play();
         }
 
@@ -1970,13 +1970,13 @@ namespace JalteRio
         #region キャリブレーション設定
         private void Button_OnePoint_Click(object sender, RoutedEventArgs e)
         {
-            Miyauku_OnePointCalibration(GI.Miyasuku_Device_Name);
+            Miyasuku_OnePointCalibration(GI.Miyasuku_Device_Name);
             ClickSEPlayer_Play();
         }
 
         private void Button_QuickCalibration_Click(object sender, RoutedEventArgs e)
         {
-            Tobii_Caliblation(GI.Tobii_Device_Name);
+            Tobii_Calibration(GI.Tobii_Device_Name);
             ClickSEPlayer_Play();
         }
         #endregion
