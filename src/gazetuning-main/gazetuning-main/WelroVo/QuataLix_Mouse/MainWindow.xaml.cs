@@ -596,32 +596,32 @@ namespace JalteRio
             while (true)
             {
                 string str = Console.ReadLine();       //入力スロット
-                string[] str_kakko = { null, null };
+                string[] str_parts = { null, null };
 
                 if (str != null)
-                    str_kakko = str.Split(':');
+                    str_parts = str.Split(':');
                 else
-                    str_kakko[0] = str;
+                    str_parts[0] = str;
 
                 //メソッド分岐先
-                if (str_kakko[0] == "mouse_on")
+                if (str_parts[0] == "mouse_on")
                 {
                     main_thread.Send((_) => { GazeMouseEnableButton_Onclick(false); }, null);
                     Console.WriteLine("0");
                 }
-                else if (str_kakko[0] == "mouse_off")
+                else if (str_parts[0] == "mouse_off")
                 {
                     main_thread.Send((_) => { GazeMouseEnableButton_Onclick(true); }, null);
                     Console.WriteLine("1");
                 }
-                else if (str_kakko[0] == "exit")
+                else if (str_parts[0] == "exit")
                 {
                     main_thread.Send((_) => { _FormClosed(); }, null);
                     break;
                 }
-                else if (str_kakko[0] == "TotalChange")
+                else if (str_parts[0] == "TotalChange")
                 {
-                    int sm = int.Parse(str_kakko[1]);
+                    int sm = int.Parse(str_parts[1]);
                     main_thread.Send((_) => { GI.Move_Average = SmoothButtonChange(sm); }, null);
                     count = 0;
                     sum_x = 0; sum_y = 0;
@@ -629,39 +629,39 @@ namespace JalteRio
                     JalteRio.Properties.Settings.Default.sensitivity_value = sm;
                     JalteRio.Properties.Settings.Default.Save();
                 }
-                else if(str_kakko[0] == "EyeTracker_Name")
+                else if(str_parts[0] == "EyeTracker_Name")
                 {
                     if (GI.Miyasuku_Device_CanUse) //テスト用
                         Console.WriteLine("Miyasuku_" + GI.Miyasuku_Device_Name);
                     if (GI.Tobii_Device_CanUse)
                         Console.WriteLine("Tobii_" + GI.Tobii_Device_Name);
                 }
-                else if(str_kakko[0] == "EyeTracker_Use")
+                else if(str_parts[0] == "EyeTracker_Use")
                 {
                     Console.WriteLine("Use_" + GI.Use_Device);
                 }
-                else if (str_kakko[0] == "Dwell")
+                else if (str_parts[0] == "Dwell")
                 {
-                    interbal_timer = int.Parse(str_kakko[1]);
+                    interbal_timer = int.Parse(str_parts[1]);
                     CheckDwellRange_Reset();
                     main_thread.Send((_) => { CheckDwellClickRange_Reset(); }, null);
                 }
-                else if (str_kakko[0] == "Dwell_S")
+                else if (str_parts[0] == "Dwell_S")
                 {
-                    interbal_timer_dwell_s = int.Parse(str_kakko[1]);
+                    interbal_timer_dwell_s = int.Parse(str_parts[1]);
                     CheckDwellRange_Reset();
                     main_thread.Send((_) => { CheckDwellClickRange_Reset(); }, null);
                 }
-                else if (str_kakko[0] == "PosZ")
+                else if (str_parts[0] == "PosZ")
                 {
                     Console.WriteLine("EyePosZ_" + leftEyePoseData_z.ToString() + "_" + rightEyePoseData_z.ToString());
                 }
-                else if (str_kakko[0] == "PositionStart")
+                else if (str_parts[0] == "PositionStart")
                 {
                     Console.WriteLine("OK_S");
                     tobiiGazeDataFlag = true;
                 }
-                else if (str_kakko[0] == "PositionEnd")
+                else if (str_parts[0] == "PositionEnd")
                 {
                     Console.WriteLine("OK_E");
                     tobiiGazeDataFlag = false;
