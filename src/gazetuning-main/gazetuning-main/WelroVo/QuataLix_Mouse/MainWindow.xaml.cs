@@ -125,7 +125,7 @@ namespace JalteRio
 
         //視線情報トレース
         private CancellationTokenSource cancellation;
-        private CancellationTokenSource cancellation2;
+        private CancellationTokenSource clickTraceCancellation;
         static float drawWindowInterbal = 0.1f;
         static DrawWindow drawWindow;
         static SynchronizationContext main_thread;
@@ -675,14 +675,14 @@ namespace JalteRio
         #region 視線可視化
         private async void Gaze_Click_Trace_Manager()
         {
-            if (cancellation2 != null)
+            if (clickTraceCancellation != null)
             {
-                cancellation2.Cancel();
-                cancellation2.Dispose();
-                cancellation2 = null;
+                clickTraceCancellation.Cancel();
+                clickTraceCancellation.Dispose();
+                clickTraceCancellation = null;
             }
-            cancellation2 = new CancellationTokenSource();
-            CancellationToken token = cancellation2.Token;
+            clickTraceCancellation = new CancellationTokenSource();
+            CancellationToken token = clickTraceCancellation.Token;
             
 
             await Task.Run(async () =>
@@ -1306,11 +1306,11 @@ namespace JalteRio
                     catch (Exception e) { }
                 }
                 
-                if(cancellation2 != null)
+                if(clickTraceCancellation != null)
                 {
-                    cancellation2.Cancel();
-                    cancellation2.Dispose();
-                    cancellation2 = null;
+                    clickTraceCancellation.Cancel();
+                    clickTraceCancellation.Dispose();
+                    clickTraceCancellation = null;
                 }
                 drawWindow.Close();
                 this.Close();
