@@ -167,8 +167,8 @@ namespace JalteRio
 
         //視線によるボタン制御
         #region ClickFlag:視線ドウェルメソッド
-        delegate void callBack1();
-        private delegate void clickMethod(callBack1 callBack);
+        delegate void CallBack();
+        private delegate void clickMethod(CallBack callBack);
         int target_x, target_y;
         bool click_flag = false;  //GaseClickFlag
 
@@ -1125,8 +1125,7 @@ namespace JalteRio
         {
             try
             {
-                callBack1 cb1 = new callBack1(ClickMethodManage);
-                HideObj(cb1);
+                HideObj(ClickMethodManage);
             }
             finally
             {
@@ -1134,7 +1133,7 @@ namespace JalteRio
             }
         }
         #region !!複数の処理を場合分けする!!
-        private void HideObj(callBack1 callBack)
+        private void HideObj(CallBack callBack)
         {
             gazePointer_flag = false;
             GI.Mouse_Enable = false;
