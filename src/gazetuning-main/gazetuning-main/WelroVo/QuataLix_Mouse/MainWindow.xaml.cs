@@ -360,7 +360,7 @@ namespace JalteRio
         private async void New_Tobii_GazeData(CancellationToken cancelToken)
         {
             intlib = InteractionLibFactory.CreateInteractionLib(FieldOfUse.Interactive);
-            intlib.CoordinateTransformAddOrUpdateDisplayArea((float)GI.Resolution.X, (float)GI.Resolution.Y, 0, 0, 0, 0, "");
+            intlib.CoordinateTransformAddOrUpdateDisplayArea(GI.Resolution.X, GI.Resolution.Y, 0, 0, 0, 0, "");
             intlib.CoordinateTransformSetOriginOffset(0.0f,0.0f);
             intlib.WaitForDeviceConnection();
             Console.WriteLine("StartUp");
@@ -736,13 +736,13 @@ namespace JalteRio
                 }
                 else
                 {
-                    if (drawWindowWatch.Elapsed.Seconds + (float)drawWindowWatch.Elapsed.Milliseconds / 1000f >= drawWindowInterbal)
+                    if (drawWindowWatch.Elapsed.Seconds + drawWindowWatch.Elapsed.Milliseconds / 1000f >= drawWindowInterbal)
                     {
                         main_thread.Post((_) => { 
                             POINT point;
                             GetCursorPos(out point);
                             if (click_flag)
-                                DwellManage((int)point.X, (int)point.Y);
+                                DwellManage(point.X, point.Y);
                         }, null);
                         drawWindowWatch.Reset();
                     }
@@ -1032,7 +1032,7 @@ namespace JalteRio
 
         private void CheckDwellRange(int x, int y)
         {
-            if (Math.Sqrt(Math.Pow(x - one_back_data_x, 2) + (int)Math.Pow(y - one_back_data_y, 2)) < dwell_range)
+            if (Math.Sqrt(Math.Pow(x - one_back_data_x, 2) + Math.Pow(y - one_back_data_y, 2)) < dwell_range)
             {
                 if (!dwellRangeWatch.IsRunning)
                 {
@@ -1040,7 +1040,7 @@ namespace JalteRio
                 }
                 else
                 {
-                    if (dwellRangeWatch.Elapsed.Seconds + (float)dwellRangeWatch.Elapsed.Milliseconds / 1000f >= interbal_timer_dwell_s)
+                    if (dwellRangeWatch.Elapsed.Seconds + dwellRangeWatch.Elapsed.Milliseconds / 1000f >= interbal_timer_dwell_s)
                     {
                         target_x = x;
                         target_y = y;
@@ -1081,7 +1081,7 @@ namespace JalteRio
                     }
                     else
                     {
-                        float time = (float)(dwellClickRangeWatch.Elapsed.Seconds + (float)dwellClickRangeWatch.Elapsed.Milliseconds / 1000.0f);
+                        float time = dwellClickRangeWatch.Elapsed.Seconds + dwellClickRangeWatch.Elapsed.Milliseconds / 1000.0f;
                         float timeRatio = 1.0f - time / interbal_timer;
                         if (timeRatio < 0) timeRatio = 0;
 
