@@ -126,7 +126,7 @@ namespace JalteRio
         //視線情報トレース
         private CancellationTokenSource cancellation;
         private CancellationTokenSource clickTraceCancellation;
-        static float drawWindowInterbal = 0.1f;
+        static float drawWindowInterval = 0.1f;
         static DrawWindow drawWindow;
         static SynchronizationContext main_thread;
         static Stopwatch drawWindowWatch;
@@ -172,7 +172,7 @@ namespace JalteRio
         int target_x, target_y;
         bool click_flag = false;  //GaseClickFlag
 
-        float interbal_timer = 2.0f, interbal_timer_dwell_s = 2.0f;
+        float interval_timer = 2.0f, interval_timer_dwell_s = 2.0f;
 
         bool dwellRangeFlag = false;
         Stopwatch dwellRangeWatch;
@@ -642,13 +642,13 @@ namespace JalteRio
                 }
                 else if (str_parts[0] == "Dwell")
                 {
-                    interbal_timer = int.Parse(str_parts[1]);
+                    interval_timer = int.Parse(str_parts[1]);
                     CheckDwellRange_Reset();
                     main_thread.Send((_) => { CheckDwellClickRange_Reset(); }, null);
                 }
                 else if (str_parts[0] == "Dwell_S")
                 {
-                    interbal_timer_dwell_s = int.Parse(str_parts[1]);
+                    interval_timer_dwell_s = int.Parse(str_parts[1]);
                     CheckDwellRange_Reset();
                     main_thread.Send((_) => { CheckDwellClickRange_Reset(); }, null);
                 }
@@ -706,7 +706,7 @@ namespace JalteRio
             //視線トレース描画時間の取得と設定
             gazeTraceTime = JalteRio.Properties.Settings.Default.GazeTraceTime;
             GTT_Value.Content = gazeTraceTime.ToString("F1") + " [s]";
-            int gazeTraceKeepValue = (int)(gazeTraceTime / drawWindowInterbal);
+            int gazeTraceKeepValue = (int)(gazeTraceTime / drawWindowInterval);
 
             gazeTraceSize = JalteRio.Properties.Settings.Default.GazeTraceSize;
             GTS_Value.Content = gazeTraceSize.ToString("F0") + " [px]";
@@ -736,7 +736,7 @@ namespace JalteRio
                 }
                 else
                 {
-                    if (drawWindowWatch.Elapsed.Seconds + drawWindowWatch.Elapsed.Milliseconds / 1000f >= drawWindowInterbal)
+                    if (drawWindowWatch.Elapsed.Seconds + drawWindowWatch.Elapsed.Milliseconds / 1000f >= drawWindowInterval)
                     {
                         main_thread.Post((_) => { 
                             POINT point;
@@ -1009,11 +1009,11 @@ namespace JalteRio
 
             GazeClickEnableButton_OnClick(!JalteRio.Properties.Settings.Default.GazeClickEnable);
             dwell_range = JalteRio.Properties.Settings.Default.gazeRange3;
-            interbal_timer = JalteRio.Properties.Settings.Default.gazeTime;
-            interbal_timer_dwell_s = JalteRio.Properties.Settings.Default.gazeRangeTime;
-            GT_Value.Content = interbal_timer.ToString("F2") + " [s]";
+            interval_timer = JalteRio.Properties.Settings.Default.gazeTime;
+            interval_timer_dwell_s = JalteRio.Properties.Settings.Default.gazeRangeTime;
+            GT_Value.Content = interval_timer.ToString("F2") + " [s]";
             GR_Value.Content = dwell_range.ToString() + " [px]";
-            GRT_Value.Content = interbal_timer_dwell_s.ToString("F2") + " [s]"; 
+            GRT_Value.Content = interval_timer_dwell_s.ToString("F2") + " [s]"; 
         }
 
         private void DwellManage(int x, int y)
@@ -1040,7 +1040,7 @@ namespace JalteRio
                 }
                 else
                 {
-                    if (dwellRangeWatch.Elapsed.Seconds + dwellRangeWatch.Elapsed.Milliseconds / 1000f >= interbal_timer_dwell_s)
+                    if (dwellRangeWatch.Elapsed.Seconds + dwellRangeWatch.Elapsed.Milliseconds / 1000f >= interval_timer_dwell_s)
                     {
                         target_x = x;
                         target_y = y;
@@ -1082,7 +1082,7 @@ namespace JalteRio
                     else
                     {
                         float time = dwellClickRangeWatch.Elapsed.Seconds + dwellClickRangeWatch.Elapsed.Milliseconds / 1000.0f;
-                        float timeRatio = 1.0f - time / interbal_timer;
+                        float timeRatio = 1.0f - time / interval_timer;
                         if (timeRatio < 0) timeRatio = 0;
 
                         float range = timeRatio * (100.0f * dwell_ellipse_range);
@@ -1459,13 +1459,13 @@ namespace JalteRio
 
         private void GT_CountDown_Click(object sender, RoutedEventArgs e)
         {
-            if (interbal_timer > 1.0f)
+            if (interval_timer > 1.0f)
             {
-                interbal_timer -= 0.1f;
+                interval_timer -= 0.1f;
             }
 
-            GT_Value.Content = interbal_timer.ToString("F2") + " [s]";
-            JalteRio.Properties.Settings.Default.gazeTime = interbal_timer;
+            GT_Value.Content = interval_timer.ToString("F2") + " [s]";
+            JalteRio.Properties.Settings.Default.gazeTime = interval_timer;
             JalteRio.Properties.Settings.Default.Save();
             
             CheckDwellRange_Reset();
@@ -1475,13 +1475,13 @@ namespace JalteRio
 
         private void GT_CountUp_Click(object sender, RoutedEventArgs e)
         {
-            if (interbal_timer < 5.0f)
+            if (interval_timer < 5.0f)
             {
-                interbal_timer += 0.1f;
+                interval_timer += 0.1f;
             }
 
-            GT_Value.Content = interbal_timer.ToString("F2") + " [s]";
-            JalteRio.Properties.Settings.Default.gazeTime = interbal_timer;
+            GT_Value.Content = interval_timer.ToString("F2") + " [s]";
+            JalteRio.Properties.Settings.Default.gazeTime = interval_timer;
             JalteRio.Properties.Settings.Default.Save();
             CheckDwellRange_Reset();
             CheckDwellClickRange_Reset();
@@ -1521,13 +1521,13 @@ namespace JalteRio
 
         private void GRT_CountDown_Click(object sender, RoutedEventArgs e)
         {
-            if (interbal_timer_dwell_s > 1.0f)
+            if (interval_timer_dwell_s > 1.0f)
             {
-                interbal_timer_dwell_s -= 0.1f;
+                interval_timer_dwell_s -= 0.1f;
             }
 
-            GRT_Value.Content = interbal_timer_dwell_s.ToString("F2") + " [s]";
-            JalteRio.Properties.Settings.Default.gazeRangeTime = interbal_timer_dwell_s;
+            GRT_Value.Content = interval_timer_dwell_s.ToString("F2") + " [s]";
+            JalteRio.Properties.Settings.Default.gazeRangeTime = interval_timer_dwell_s;
             JalteRio.Properties.Settings.Default.Save();
             CheckDwellRange_Reset();
             CheckDwellClickRange_Reset();
@@ -1536,13 +1536,13 @@ namespace JalteRio
 
         private void GRT_CountUp_Click(object sender, RoutedEventArgs e)
         {
-            if (interbal_timer_dwell_s < 5.0f)
+            if (interval_timer_dwell_s < 5.0f)
             {
-                interbal_timer_dwell_s += 0.1f;
+                interval_timer_dwell_s += 0.1f;
             }
 
-            GRT_Value.Content = interbal_timer_dwell_s.ToString("F2") + " [s]";
-            JalteRio.Properties.Settings.Default.gazeRangeTime = interbal_timer_dwell_s;
+            GRT_Value.Content = interval_timer_dwell_s.ToString("F2") + " [s]";
+            JalteRio.Properties.Settings.Default.gazeRangeTime = interval_timer_dwell_s;
             JalteRio.Properties.Settings.Default.Save();
             CheckDwellRange_Reset();
             CheckDwellClickRange_Reset();
@@ -1616,7 +1616,7 @@ namespace JalteRio
             GTT_Value.Content = gazeTraceTime.ToString("F1") + " [s]";
             JalteRio.Properties.Settings.Default.GazeTraceTime = gazeTraceTime;
             JalteRio.Properties.Settings.Default.Save();
-            int gazeTraceKeepValue = (int)(gazeTraceTime / drawWindowInterbal);
+            int gazeTraceKeepValue = (int)(gazeTraceTime / drawWindowInterval);
             if (trace_flag)
             {
                 drawWindow.KeepValueSet(gazeTraceKeepValue);
@@ -1634,7 +1634,7 @@ namespace JalteRio
             GTT_Value.Content = gazeTraceTime.ToString("F1") + " [s]";
             JalteRio.Properties.Settings.Default.GazeTraceTime = gazeTraceTime;
             JalteRio.Properties.Settings.Default.Save();
-            int gazeTraceKeepValue = (int)(gazeTraceTime / drawWindowInterbal);
+            int gazeTraceKeepValue = (int)(gazeTraceTime / drawWindowInterval);
             if (trace_flag)
             {
                 drawWindow.KeepValueSet(gazeTraceKeepValue);
