@@ -375,16 +375,16 @@ namespace JalteRio
                 {
                     sum_x += evt.x;
                     sum_y += evt.y;
-                    double orinal_origin_x = ar_origin_x[count % GI.Move_Average];
-                    double orinal_origin_y = ar_origin_y[count % GI.Move_Average];
+                    double oldest_origin_x = ar_origin_x[count % GI.Move_Average];
+                    double oldest_origin_y = ar_origin_y[count % GI.Move_Average];
                     ar_origin_x[count % GI.Move_Average] = evt.x;
                     ar_origin_y[count % GI.Move_Average] = evt.y;
                     count++;
 
                     if (count > GI.Move_Average)
                     {
-                        sum_x = sum_x - orinal_origin_x;
-                        sum_y = sum_y - orinal_origin_y;
+                        sum_x = sum_x - oldest_origin_x;
+                        sum_y = sum_y - oldest_origin_y;
                         v_x = (int)(sum_x / GI.Move_Average);
                         v_y = (int)(sum_y / GI.Move_Average);
 
@@ -524,16 +524,16 @@ namespace JalteRio
                 {
                     sum_x += evt.Data.GazePosition.Value.X;
                     sum_y += evt.Data.GazePosition.Value.Y;
-                    double orinal_origin_x = ar_origin_x[count % GI.Move_Average];
-                    double orinal_origin_y = ar_origin_y[count % GI.Move_Average];
+                    double oldest_origin_x = ar_origin_x[count % GI.Move_Average];
+                    double oldest_origin_y = ar_origin_y[count % GI.Move_Average];
                     ar_origin_x[count % GI.Move_Average] = evt.Data.GazePosition.Value.X;
                     ar_origin_y[count % GI.Move_Average] = evt.Data.GazePosition.Value.Y;
                     count++;
 
                     if (count > GI.Move_Average)
                     {
-                        sum_x = sum_x - orinal_origin_x;
-                        sum_y = sum_y - orinal_origin_y;
+                        sum_x = sum_x - oldest_origin_x;
+                        sum_y = sum_y - oldest_origin_y;
                         v_x = (int)(sum_x / GI.Move_Average);
                         v_y = (int)(sum_y / GI.Move_Average);
                         if (gazePointer_flag)
